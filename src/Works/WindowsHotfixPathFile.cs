@@ -1,0 +1,144 @@
+using System.Collections.Generic;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using System.IO;
+//
+using Norrano.Xml;
+//
+
+namespace WindowsImageTool.Works
+{
+    #region WindowsHotfixPathFile
+    /// <summary>
+    /// Loads and saves the hotfix path list as XML, in the same way as the driver path file.
+    /// </summary>
+    class WindowsHotfixPathFile : XmlBaseFile
+    {
+        #region Constructor
+        public WindowsHotfixPathFile() : this(string.Empty)
+        { }
+
+        public WindowsHotfixPathFile(string filePath)
+        {
+            FilePath = filePath;
+        }
+        #endregion
+
+        #region Method
+        // Methods
+        public void Read(ref List<WindowsHotfixPath> pWindowsHotfixPaths)
+        {
+            //
+            if (pWindowsHotfixPaths == null)
+            {
+                return;
+            }
+            //
+            if (pWindowsHotfixPaths.Count > 0)
+            {
+                pWindowsHotfixPaths.Clear();
+            }
+            //
+            if (FilePath.Length == 0)
+            {
+                return;
+            }
+            //
+            try
+            {
+                //
+                XElement wdpRoot = XElement.Load(FilePath);
+                IEnumerable<XElement> wdpCollection = wdpRoot.Elements();
+                //
+                foreach (XElement wdp in wdpCollection)
+                {
+                    // 
+                    WindowsHotfixPath wdpTemp = DeSerializer(wdp);
+                    pWindowsHotfixPaths.Add(wdpTemp);
+                    //
+                }
+                //
+            }
+            catch
+            {
+                //
+                // if has exception, return to empty list
+                if (pWindowsHotfixPaths.Count > 0)
+                {
+                    pWindowsHotfixPaths.Clear();
+                }
+            }
+        }
+
+        public void Write(List<WindowsHotfixPath> windowsHotfixPaths)
+        {
+            //
+            if (windowsHotfixPaths == null)
+            {
+                return;
+            }
+            //
+            if (windowsHotfixPaths.Count == 0)
+            {
+                // An empty list leaves the existing file untouched.
+                return;
+            }
+            //
+            if (string.IsNullOrEmpty(FilePath) ||
+                string.IsNullOrWhiteSpace(FilePath))
+            {
+                throw new FileNotFoundException();
+            }
+            //
+            try
+            {
+                //
+                if (File.Exists(FilePath))
+                {
+                    // Deleting first means a failed save leaves no file behind.
+                    File.Delete(FilePath);
+                }
+                //
+                XElement wdpRoot = new XElement("WindowsHotfixPaths");
+                //
+                foreach (WindowsHotfixPath wdp in windowsHotfixPaths)
+                {
+                    //
+                    XElement wdpTemp =
+                        new XElement("WindowsHotfixPath",
+                                        new XElement("Manufacture", wdp.Manufacture),
+                                        new XElement("PathX86", wdp.PathX86),
+                                        new XElement("PathX64", wdp.PathX64)
+                                    );
+                    //
+                    wdpRoot.Add(wdpTemp);
+                    //
+                }
+                //
+                wdpRoot.Save(FilePath);
+                //
+                if ((File.GetAttributes(FilePath) & FileAttributes.Hidden) != FileAttributes.Hidden)
+                {
+                    // The saved file is always marked hidden.
+                    File.SetAttributes(FilePath, File.GetAttributes(FilePath) | FileAttributes.Hidden);
+                }
+                //
+            }
+            catch
+            {
+                //
+                throw;
+                //
+            }
+        }
+
+        private WindowsHotfixPath DeSerializer(XElement element)
+        {
+            XmlSerializer targetSerializer = new XmlSerializer(typeof(WindowsHotfixPath));
+            //
+            return (WindowsHotfixPath)targetSerializer.Deserialize(element.CreateReader());
+        }
+        #endregion
+    }
+    #endregion
+}
