@@ -1,0 +1,11 @@
+namespace Norrano.Dism
+{
+    #region GbtDismImageType
+    public enum GbtDismImageType
+    {
+        Unknown,
+        Boot,
+        Install
+    }
+    #endregion
+}
