@@ -487,7 +487,7 @@ namespace WindowsImageTool{
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
                 // The config is built again here rather than reused from the prepare step, so it
                 // reflects the checkboxes as they are now.
-                this.RetrieveDriveConfig(@"boot.wim", NorranoRootMountDirectory.Instance.MountPath4BootWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
+                this.RetrieveDriveConfig(@"boot.wim", GigabyteRootMountDirectory.Instance.MountPath4BootWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig == null){
                     status = DriveStatus.ErrorBootWimFileNotFound;
                     return status;
@@ -518,7 +518,7 @@ namespace WindowsImageTool{
             try{
                 // (a) object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
-                this.RetrieveDriveConfig(@"boot.wim", NorranoRootMountDirectory.Instance.MountPath4BootWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
+                this.RetrieveDriveConfig(@"boot.wim", GigabyteRootMountDirectory.Instance.MountPath4BootWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig != null){
                     if (this.m_bootAddDriversBackgroundWorker == null){
                         this.m_bootAddDriversBackgroundWorker = new AddDriversBackgroundWorker();
@@ -571,7 +571,7 @@ namespace WindowsImageTool{
             try{
                 // (a) object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
-                this.RetrieveDriveConfig(@"install.wim", NorranoRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
+                this.RetrieveDriveConfig(@"install.wim", GigabyteRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig == null){
                     status = DriveStatus.ErrorInstallWimFileNotFound;
                     return status;
@@ -603,7 +603,7 @@ namespace WindowsImageTool{
             try{
                 // (a) object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
-                this.RetrieveDriveConfig(@"install.wim", NorranoRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
+                this.RetrieveDriveConfig(@"install.wim", GigabyteRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig != null){
                     if (this.m_installAddDriversBackgroundWorker == null){
                         this.m_installAddDriversBackgroundWorker = new AddDriversBackgroundWorker();
@@ -1079,10 +1079,10 @@ namespace WindowsImageTool{
         /// </summary>
         private bool DeleteBootMountDir(){
             string strMemberName = string.Empty;
-            NorranoRootMountDirectory objectInstance = NorranoRootMountDirectory.Instance;
+            GigabyteRootMountDirectory objectInstance = GigabyteRootMountDirectory.Instance;
 
             strMemberName = objectInstance.MountPath4BootWim;
-            // The mount path comes from the shared NorranoRootMountDirectory instance, the same
+            // The mount path comes from the shared GigabyteRootMountDirectory instance, the same
             // one RetrieveDriveConfig used as MountDir.
             return objectInstance.Delete(strMemberName);
         }
@@ -1092,7 +1092,7 @@ namespace WindowsImageTool{
         /// </summary>
         private bool DeleteInstallMountDir(){
             string strMemberName = string.Empty;
-            NorranoRootMountDirectory objectInstance = NorranoRootMountDirectory.Instance;
+            GigabyteRootMountDirectory objectInstance = GigabyteRootMountDirectory.Instance;
 
             strMemberName = objectInstance.MountPath4InstallWim;
             return objectInstance.Delete(strMemberName);
@@ -1420,9 +1420,10 @@ namespace WindowsImageTool{
         }
 
         private void ShowAppInformation(){
-            Utilities.AppPreferences appRegistry = null;
+            Utilities.AppInformation appRegistry = null;
 
-            appRegistry = new Utilities.AppPreferences();
+            appRegistry = new Utilities.AppInformation();
+            new Utilities.AppInformationFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"AppInformation.xml")).Read(ref appRegistry);
             this.appVersionTextBlock.Text = appRegistry.Version;
             this.Title = appRegistry.Header;
         }

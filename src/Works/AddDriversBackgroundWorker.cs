@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Gigabyte.Dism;
+using Norrano.Dism;
 
 namespace WindowsImageTool.Works
 {

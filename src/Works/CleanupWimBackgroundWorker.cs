@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 
-using Gigabyte.Dism;
+using Norrano.Dism;
 
 using Microsoft.Win32;
 
@@ -119,7 +119,7 @@ namespace WindowsImageTool.Works
 		{
 			bool bResult = true;
 			ImageManagementBase pImageManager = null;
-			List<GbtMountedWimInfo> mountedWimInfos = null;
+			List<MountedWimInfo> mountedWimInfos = null;
 
 			if (string.IsNullOrEmpty(mountPath) ||
 				string.IsNullOrWhiteSpace(mountPath))
@@ -134,11 +134,11 @@ namespace WindowsImageTool.Works
 				this.InitImageManagementObject(ref pImageManager);
 				if (pImageManager == null) return bResult;
 
-				mountedWimInfos = new List<GbtMountedWimInfo>();
+				mountedWimInfos = new List<MountedWimInfo>();
 				pImageManager.GetMountedWimInfo(ref mountedWimInfos);
 				if (mountedWimInfos.Count == 0) return bResult;
 
-				foreach (GbtMountedWimInfo mountedWimInfo in mountedWimInfos)
+				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					// Paths are compared case-insensitively, as Windows paths are, so a
 					// differently cased mount folder still matches.
@@ -164,12 +164,12 @@ namespace WindowsImageTool.Works
 		{
 			bool bResult = false;
 			ImageManagementBase pImageManager = null;
-			List<GbtMountedWimInfo> mountedWimInfos = null;
+			List<MountedWimInfo> mountedWimInfos = null;
 
 			this.InitImageManagementObject(ref pImageManager);
 			if (pImageManager == null) return bResult;
 
-			mountedWimInfos = new List<GbtMountedWimInfo>();
+			mountedWimInfos = new List<MountedWimInfo>();
 			pImageManager.GetMountedWimInfo(ref mountedWimInfos);
 			bResult = (mountedWimInfos.Count > 0);
 
@@ -217,7 +217,7 @@ namespace WindowsImageTool.Works
 				}
 
 				this.UpdateStatus(20, DriveStatus.CheckDiscardChanges);
-				List<GbtMountedWimInfo> mountedWimInfos = new List<GbtMountedWimInfo>();
+				List<MountedWimInfo> mountedWimInfos = new List<MountedWimInfo>();
 				pImageManager.GetMountedWimInfo(ref mountedWimInfos);
 
 				if (worker.CancellationPending)
@@ -229,7 +229,7 @@ namespace WindowsImageTool.Works
 				this.UpdateStatus(40, DriveStatus.CheckDiscardChanges);
 				// First pass unmounts only this tool's folders; the second pass below unmounts
 				// everything else still listed.
-				foreach (GbtMountedWimInfo mountedWimInfo in mountedWimInfos)
+				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					// Entries whose folder is gone are skipped because unmounting them would fail
 					// and abort the whole job.
@@ -255,7 +255,7 @@ namespace WindowsImageTool.Works
 
 				// Reuses the list taken before the first pass, so folders already unmounted there
 				// are usually gone from disk and skipped by the existence check.
-				foreach (GbtMountedWimInfo mountedWimInfo in mountedWimInfos)
+				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					if (string.IsNullOrEmpty(mountedWimInfo.MountDir) ||
 						string.IsNullOrWhiteSpace(mountedWimInfo.MountDir) ||
@@ -341,7 +341,7 @@ namespace WindowsImageTool.Works
 				}
 
 				this.UpdateStatus(40, DriveStatus.CheckDiscardChanges);
-				List<GbtMountedWimInfo> mountedWimInfos = new List<GbtMountedWimInfo>();
+				List<MountedWimInfo> mountedWimInfos = new List<MountedWimInfo>();
 				pImageManager.GetMountedWimInfo(ref mountedWimInfos);
 
 				if (worker.CancellationPending)
@@ -350,7 +350,7 @@ namespace WindowsImageTool.Works
 					return;
 				}
 
-				foreach (GbtMountedWimInfo mountedWimInfo in mountedWimInfos)
+				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					if (string.IsNullOrEmpty(mountedWimInfo.MountDir) ||
 						string.IsNullOrWhiteSpace(mountedWimInfo.MountDir) ||
@@ -401,7 +401,7 @@ namespace WindowsImageTool.Works
 				}
 
 				this.UpdateStatus(20, DriveStatus.CheckDiscardChanges);
-				List<GbtMountedWimInfo> mountedWimInfos = new List<GbtMountedWimInfo>();
+				List<MountedWimInfo> mountedWimInfos = new List<MountedWimInfo>();
 				pImageManager.GetMountedWimInfo(ref mountedWimInfos);
 
 				if (worker.CancellationPending)
@@ -411,7 +411,7 @@ namespace WindowsImageTool.Works
 				}
 
 				this.UpdateStatus(40, DriveStatus.CheckDiscardChanges);
-				foreach (GbtMountedWimInfo mountedWimInfo in mountedWimInfos)
+				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					if (string.IsNullOrEmpty(mountedWimInfo.MountDir) ||
 						string.IsNullOrWhiteSpace(mountedWimInfo.MountDir) ||

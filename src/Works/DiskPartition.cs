@@ -87,7 +87,7 @@ namespace WindowsImageTool.Works
 
 			try
 			{
-				sScriptFilePath = Path.Combine(Gigabyte.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "diskpart.txt");
+				sScriptFilePath = Path.Combine(Norrano.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "diskpart.txt");
 				// Deleted first because the script is written by appending.
 				if (File.Exists(sScriptFilePath) == true)
 					File.Delete(sScriptFilePath);

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using Gigabyte.Dism;
-using Gigabyte.Dism.Utilities;
+using Norrano.Dism;
+using Norrano.Dism.Utilities;
 
 namespace WindowsImageTool.Works
 {
@@ -115,12 +115,12 @@ namespace WindowsImageTool.Works
 			{
 				case GbtDismProcessorArchitecture.x86:	//	x86 (32-bit)
 				{
-					pEfiFilePath = Path.Combine(Gigabyte.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "efi", "boot", "bootia32.efi");
+					pEfiFilePath = Path.Combine(Norrano.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "efi", "boot", "bootia32.efi");
 					break;
 				}
 				case GbtDismProcessorArchitecture.x64:	//	x64 (64-bit)
 				{
-					pEfiFilePath = Path.Combine(Gigabyte.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "efi", "boot", "bootx64.efi");
+					pEfiFilePath = Path.Combine(Norrano.SystemManagement.WorkingDirectory.GetCurrentDirectory(true), "efi", "boot", "bootx64.efi");
 					break;
 				}
 				default:

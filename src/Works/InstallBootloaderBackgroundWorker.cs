@@ -6,8 +6,8 @@ using System.IO;
 using System.Reflection;
 using System.Security.Permissions;
 
-using Gigabyte.Dism.Utilities;
-using Gigabyte.SystemManagement;
+using Norrano.Dism.Utilities;
+using Norrano.SystemManagement;
 
 namespace WindowsImageTool.Works
 {

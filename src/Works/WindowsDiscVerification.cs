@@ -190,7 +190,7 @@ namespace WindowsImageTool.Works
                 return returnValue;
             }
 
-            List<IxtelioDismImageInfo> buffer = new List<IxtelioDismImageInfo>();
+            List<GbtDismImageInfo> buffer = new List<GbtDismImageInfo>();
             newImageManager.GetImageInfo(ref buffer);
             //
             returnValue = buffer.Count > 0;
