@@ -106,6 +106,7 @@ namespace WindowsImageTool.Works
                     XElement wdpTemp =
                         new XElement("WindowsDriverPath",
                                         new XElement("Manufacture", wdp.Manufacture),
+                                        new XElement("Type", wdp.Type),
                                         new XElement("PathX86", wdp.PathX86),
                                         new XElement("PathX64", wdp.PathX64)
                                     );
