@@ -120,9 +120,9 @@ namespace WindowsImageTool.Works
 			oProcess.StartInfo = oProcStartInfo;
 			// Process.Start returns a new object, replacing the one made above.
 			oProcess = Process.Start(oProcStartInfo);
-			// Output is read to the end before ExitCode is taken, which also waits for the process
-			// to exit.
+			// Output is read to the end, then the process is waited for before ExitCode is taken.
 			sOutputStr = oProcess.StandardOutput.ReadToEnd();
+			oProcess.WaitForExit();
 			ExitCode = oProcess.ExitCode;
 			oProcess.Close();
 
