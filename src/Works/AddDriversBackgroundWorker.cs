@@ -275,6 +275,7 @@ namespace WindowsImageTool.Works
 
             this.ImageIndex = 0;
             Status = DriveStatus.NoDevices;
+            FailedStatus = DriveStatus.Ready;
 
             // The result defaults to false, so every early return reports failure without
             // cancellation.
@@ -480,10 +481,17 @@ namespace WindowsImageTool.Works
                                     break;
                                 }
                             }
+                            else
+                            {
+                                // An edition that cannot be mounted fails the run, and later
+                                // editions are not tried.
+                                FailedStatus = DriveStatus.AddDriverFailed;
+                                break;
+                            }
                         }
                     }
 
-                    // FailedStatus starts as Ready and is never set back here. The result is true
+                    // FailedStatus is set back to Ready when each run starts. The result is true
                     // only if no edition in this run reported a failure.
                     if (FailedStatus == DriveStatus.Ready)
                     {
@@ -527,6 +535,7 @@ namespace WindowsImageTool.Works
 
             this.ImageIndex = 0;
             Status = DriveStatus.NoDevices;
+            FailedStatus = DriveStatus.Ready;
 
             // The result defaults to false, so every early return reports failure without
             // cancellation.
@@ -766,10 +775,17 @@ namespace WindowsImageTool.Works
                                     break;
                                 }
                             }
+                            else
+                            {
+                                // An edition that cannot be mounted fails the run, and later
+                                // editions are not tried.
+                                FailedStatus = DriveStatus.AddDriverFailed;
+                                break;
+                            }
                         }
                     }
 
-                    // FailedStatus starts as Ready and is never set back here. The result is true
+                    // FailedStatus is set back to Ready when each run starts. The result is true
                     // only if no driver or package step failed.
                     if (FailedStatus == DriveStatus.Ready)
                     {

@@ -56,7 +56,7 @@ namespace WindowsImageTool.Tests
         }
 
         [Fact]
-        public void MissingDriverFolderDiscardsTheEditionAndStops()
+        public void MissingDriverFolderOrBusyMountFailsTheRun()
         {
             string folder = WindowsHost.NewFolder();
             AddDriverConfig config = NewConfig(folder);
@@ -72,6 +72,13 @@ namespace WindowsImageTool.Tests
             Assert.Contains(DriveStatus.UnmountImage4DiscardChanged, statuses);
             Assert.DoesNotContain("/Windows/", WindowsHost.ImageFiles(config.ImageFilePath, 1));
             Assert.False(new CleanupWimBackgroundWorker().IsAnyMountedWin());
+
+            // The same worker run again starts clean; an edition that cannot be mounted fails it.
+            config.DriverPathX64[0] = Path.Combine(folder, "x64");
+            Assert.True((bool)WindowsHost.RunStage(worker, config, new List<DriveStatus>()).Result);
+            WindowsHost.WriteFile(config.MountDir, "busy.txt");
+            Assert.False((bool)WindowsHost.RunStage(worker, config, new List<DriveStatus>()).Result);
+            Assert.Equal(DriveStatus.AddDriverFailed, worker.FailedStatus);
             Directory.Delete(folder, true);
         }
 

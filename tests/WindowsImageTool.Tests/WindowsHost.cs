@@ -86,15 +86,17 @@ namespace WindowsImageTool.Tests
 
         /// <summary>
         /// Runs a stage's worker as MainWindow does, its progress and completion raised in order on
-        /// the worker's thread; the statuses it reports are collected.
+        /// the worker's thread; the statuses it reports are collected. The worker may be run again.
         /// </summary>
         public static RunWorkerCompletedEventArgs RunStage(BackgroundWorker worker, object argument, List<DriveStatus> statuses)
         {
             RunWorkerCompletedEventArgs completed = null;
             using (ManualResetEvent done = new ManualResetEvent(false))
             {
-                worker.ProgressChanged += (sender, e) => statuses.Add((DriveStatus)e.UserState);
-                worker.RunWorkerCompleted += (sender, e) => { completed = e; done.Set(); };
+                ProgressChangedEventHandler progress = (sender, e) => statuses.Add((DriveStatus)e.UserState);
+                RunWorkerCompletedEventHandler complete = (sender, e) => { completed = e; done.Set(); };
+                worker.ProgressChanged += progress;
+                worker.RunWorkerCompleted += complete;
                 SynchronizationContext previous = SynchronizationContext.Current;
                 SynchronizationContext.SetSynchronizationContext(new InlineContext());
                 try
@@ -106,6 +108,8 @@ namespace WindowsImageTool.Tests
                     SynchronizationContext.SetSynchronizationContext(previous);
                 }
                 Assert.True(done.WaitOne(TimeSpan.FromMinutes(3)));
+                worker.ProgressChanged -= progress;
+                worker.RunWorkerCompleted -= complete;
             }
             Assert.Null(completed.Error);
             return completed;
