@@ -253,13 +253,15 @@ namespace WindowsImageTool.Works
 					return;
 				}
 
-				// Reuses the list taken before the first pass, so folders already unmounted there
-				// are usually gone from disk and skipped by the existence check.
+				// Reuses the list taken before the first pass. Unmounting keeps the folder, so this
+				// tool's folders, already unmounted there, are skipped by name.
 				foreach (MountedWimInfo mountedWimInfo in mountedWimInfos)
 				{
 					if (string.IsNullOrEmpty(mountedWimInfo.MountDir) ||
 						string.IsNullOrWhiteSpace(mountedWimInfo.MountDir) ||
-						Directory.Exists(mountedWimInfo.MountDir) == false)
+						Directory.Exists(mountedWimInfo.MountDir) == false ||
+						string.Compare(this.MountPath4BootWim, mountedWimInfo.MountDir, true, CultureInfo.InvariantCulture) == 0 ||
+						string.Compare(this.MountPath4InstallWim, mountedWimInfo.MountDir, true, CultureInfo.InvariantCulture) == 0)
 						continue;
 
 					pImageManager.UnmountImage(mountedWimInfo.MountDir, false);
