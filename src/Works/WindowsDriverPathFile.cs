@@ -77,11 +77,6 @@ namespace WindowsImageTool.Works
                 return;
             }
             //
-            if (windowsDriverPaths.Count == 0)
-            {
-                return;
-            }
-            //
             if (string.IsNullOrEmpty(FilePath) ||
                 string.IsNullOrWhiteSpace(FilePath))
             {

@@ -78,12 +78,6 @@ namespace WindowsImageTool.Works
                 return;
             }
             //
-            if (windowsHotfixPaths.Count == 0)
-            {
-                // An empty list leaves the existing file untouched.
-                return;
-            }
-            //
             if (string.IsNullOrEmpty(FilePath) ||
                 string.IsNullOrWhiteSpace(FilePath))
             {

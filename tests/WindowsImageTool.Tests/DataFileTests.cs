@@ -40,6 +40,10 @@ namespace WindowsImageTool.Tests
             Assert.Equal(@"USB\x64", read[0].PathX64);
             Assert.Equal(WindowsDriverTypes.NVMe, read[1].Type);
             Assert.Equal(@"NVMe\x64", read[1].PathX64);
+
+            new WindowsDriverPathFile(path).Write(new List<WindowsDriverPath>());
+            new WindowsDriverPathFile(path).Read(ref read);
+            Assert.Empty(read);
         }
 
         [Fact]
@@ -57,6 +61,10 @@ namespace WindowsImageTool.Tests
             Assert.Single(read);
             Assert.Equal(@"Hotfix\x86", read[0].PathX86);
             Assert.Equal(@"Hotfix\x64", read[0].PathX64);
+
+            new WindowsHotfixPathFile(path).Write(new List<WindowsHotfixPath>());
+            new WindowsHotfixPathFile(path).Read(ref read);
+            Assert.Empty(read);
         }
 
         [Fact]
