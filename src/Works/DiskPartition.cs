@@ -121,10 +121,17 @@ namespace WindowsImageTool.Works
 			// Process.Start returns a new object, replacing the one made above.
 			oProcess = Process.Start(oProcStartInfo);
 			// Output is read to the end, then the process is waited for before ExitCode is taken.
-			sOutputStr = oProcess.StandardOutput.ReadToEnd();
-			oProcess.WaitForExit();
-			ExitCode = oProcess.ExitCode;
-			oProcess.Close();
+			// The process is closed even when reading fails.
+			try
+			{
+				sOutputStr = oProcess.StandardOutput.ReadToEnd();
+				oProcess.WaitForExit();
+				ExitCode = oProcess.ExitCode;
+			}
+			finally
+			{
+				oProcess.Close();
+			}
 
 			return sOutputStr;
 		}
