@@ -210,6 +210,7 @@ namespace WindowsImageTool.Works
                 //
                 if (currentBW.CancellationPending == true)
                 {
+                    e.Cancel = true;
                     return;
                 }
                 //
@@ -225,6 +226,12 @@ namespace WindowsImageTool.Works
                 Parallel.ForEach(sourceDirFiles, parallelOptions,
                                 (ssDir) =>
                                 {
+                                    // A cancel of the worker cancels the token, so no further
+                                    // folder is started.
+                                    if (currentBW.CancellationPending)
+                                    {
+                                        cancellationTokenSourceEx.Cancel();
+                                    }
                                     try
                                     {
                                         string destNewDir = Norrano.Dism.Utilities.StringAid.CombinePaths(ssDir, DestinationDrive.Name);
@@ -236,10 +243,11 @@ namespace WindowsImageTool.Works
                                     }
                                     catch (Exception ex)
                                     {
-                                        // A failed folder is only logged, so the loop goes on with
-                                        // the other folders and the worker does not report an
-                                        // error for it.
+                                        // A failed folder is logged and the loop goes on with the
+                                        // other folders; the root files are then skipped and the
+                                        // worker reports the copy as failed.
                                         Console.WriteLine(ex);
+                                        breakTag = true;
                                     }
                                 }
                                 );
@@ -260,11 +268,14 @@ namespace WindowsImageTool.Works
             //
             if (currentBW.CancellationPending)
             {
+                e.Cancel = true;
                 return;
             }
             //
+            // A failed copy leaves Result false; a finished one leaves it unset.
             if (breakTag)
             {
+                e.Result = false;
                 return;
             }
             //
@@ -279,6 +290,7 @@ namespace WindowsImageTool.Works
                     if (currentBW.CancellationPending)
                     {
                         //
+                        e.Cancel = true;
                         break;
                         //
                     }
@@ -292,6 +304,7 @@ namespace WindowsImageTool.Works
             catch(Exception ex)
             {
                 Console.WriteLine(ex);
+                e.Result = false;
             }
         }
 
@@ -368,10 +381,10 @@ namespace WindowsImageTool.Works
             DestinationDriveFileCount = destinationFileCount;
             //
             // Calculate
-            if (destinationFileCount > 0)
+            if ((destinationFileCount > 0) && (sourceFileCount > 0))
             {
-                // Example: 1200 destination files over 4800 source files gives 25. A source count
-                // of zero throws DivideByZeroException here.
+                // Example: 1200 destination files over 4800 source files gives 25. A source
+                // without files stays at 0.
                 completeValue = destinationFileCount * 100 / sourceFileCount;
             }
             pCompletePercetage = completeValue;
