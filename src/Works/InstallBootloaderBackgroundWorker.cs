@@ -137,10 +137,10 @@ namespace WindowsImageTool.Works
 		private void InstallBootloader(string destinationRootPath)
 		{
 			FileInfo bootsectExe = new FileInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "bootsect.exe"));
-			// A missing bootsect.exe returns quietly and the job still reports Ready.
+			// A missing bootsect.exe fails the job, as nothing can be written to the drive.
 			if (!bootsectExe.Exists)
 			{
-				return;
+				throw new FileNotFoundException(@"Bootloader tool not found.", bootsectExe.FullName);
 			}
 
 			//	Configure the process using the StartInfo properties.
@@ -159,11 +159,13 @@ namespace WindowsImageTool.Works
 
 			try
 			{
-				Process process = new Process();
-				process.StartInfo = startInfo;
-				process.Start();
-				process.WaitForExit();
-				exitCode = process.ExitCode;
+				using (Process process = new Process())
+				{
+					process.StartInfo = startInfo;
+					process.Start();
+					process.WaitForExit();
+					exitCode = process.ExitCode;
+				}
 			}
 			catch (Exception ex)
 			{

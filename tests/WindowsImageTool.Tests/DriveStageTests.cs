@@ -114,9 +114,10 @@ namespace WindowsImageTool.Tests
         }
 
         [Fact]
-        public void BootSectorIsWrittenThroughBootsect()
+        public void BootSectorIsWrittenThroughBootsectAndFailsWithoutIt()
         {
             string stick = WindowsHost.MountDrive();
+            string bootsect = Path.Combine(WorkingDirectory.GetCurrentDirectory(true), "bootsect.exe");
             try
             {
                 InstallBootloaderBackgroundWorker bootloader = new InstallBootloaderBackgroundWorker();
@@ -126,9 +127,16 @@ namespace WindowsImageTool.Tests
                 Assert.Null(WindowsHost.RunStage(bootloader, null, statuses).Result);
 
                 Assert.Equal(new[] { DriveStatus.InstallBootloader, DriveStatus.Ready }, statuses.ToArray());
+
+                statuses.Clear();
+                File.Move(bootsect, bootsect + ".away");
+                Assert.False((bool)WindowsHost.RunStage(bootloader, null, statuses).Result);
+                Assert.Equal(new[] { DriveStatus.InstallBootloader, DriveStatus.BootloaderError }, statuses.ToArray());
             }
             finally
             {
+                if (File.Exists(bootsect + ".away"))
+                    File.Move(bootsect + ".away", bootsect);
                 WindowsHost.UnmountDrive(stick);
             }
         }
