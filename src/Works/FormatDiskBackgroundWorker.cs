@@ -161,9 +161,13 @@ namespace WindowsImageTool.Works
                 //
                 UpdateStatus(0, DriveStatus.Formatting);
                 DiskPartition disk = new DiskPartition();
-                // Set volume name 'NORRANO'
-                disk.CreatePartition(DestinationDrive.Name, "NORRANO");
-                // Ready is reported at 100% only after CreatePartition has returned without error.
+                // Set volume name 'NORRANO'. A failed DiskPart run fails the job, as a failed
+                // native format does.
+                if (disk.CreatePartition(DestinationDrive.Name, "NORRANO") == false)
+                {
+                    throw new IOException("Unable to format drive.");
+                }
+                // Ready is reported at 100% only after CreatePartition has succeeded.
                 UpdateStatus(100, DriveStatus.Ready);
                 //
             }

@@ -48,6 +48,20 @@ namespace WindowsImageTool.Tests
                 Assert.Equal("SELECT VOLUME=" + stick[0] + "\r\nFORMAT FS=FAT32 LABEL=\"NORRANO\" QUICK OVERRIDE\r\nACTIVE\r\nEXIT", File.ReadAllText(script));
                 Assert.True(new DiskPartition().CreatePartition(script));
                 Assert.False(new DiskPartition().CreatePartition(script + "\""));
+
+                // Without DiskPart on the path the format fails, and the stage says so.
+                statuses.Clear();
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+                try
+                {
+                    Assert.False((bool)WindowsHost.RunStage(format, null, statuses).Result);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
+                Assert.Equal(new[] { DriveStatus.Formatting, DriveStatus.DriveNotReady }, statuses.ToArray());
             }
             finally
             {
