@@ -263,8 +263,11 @@ namespace WindowsImageTool{
                 }
             }
             catch{
-                // On an exception the button and controls are left as they were before the call.
+                // On an exception the button and controls are enabled again and the error is shown.
                 BackupOperation = BackupProcedureTypes.None;
+                SwitchButton(true, "Start");
+                EnableControlObjects(true);
+                MessageBox.Show(Properties.Resources.UnhandledException, Properties.Resources.UnhandledExceptionCaption, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -746,9 +749,17 @@ namespace WindowsImageTool{
             // (b.1) object
             this.EnableBusyIndicator(false);
 
-            // (b.2) prepare some content for background work
-            status = this.RunCopyFilesProc(objectFormatDiskBackgroundWorker.SourceDrive.Name, objectFormatDiskBackgroundWorker.DestinationDrive.Name);
+            // (b.2) prepare some content for background work. A failed format (Result false), an
+            // error or a cancel ends the run before anything is copied.
+            if ((e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false))){
+                status = DriveStatus.DriveNotReady;
+            }
+            else{
+                status = this.RunCopyFilesProc(objectFormatDiskBackgroundWorker.SourceDrive.Name, objectFormatDiskBackgroundWorker.DestinationDrive.Name);
+            }
             if (status != DriveStatus.Ready){
+                this.ShowProgressStatus(false);
+                this.TerminateStopwatch();
                 SwitchButton(true, "Start");
                 EnableControlObjects(true);
                 // Retrieve title from resource by status
@@ -781,6 +792,9 @@ namespace WindowsImageTool{
         /// CopyFileBackgroundWorker is done
         /// </summary>
         private void CopyFileBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e){
+            DriveStatus status = DriveStatus.Ready;
+            string strTitle = string.Empty;
+
             // Check validation
             if (!(sender is CopyFileBackgroundWorker)){
                 return;
@@ -789,18 +803,36 @@ namespace WindowsImageTool{
             // The bar switches to indeterminate while the next stage starts and before it reports
             // progress.
             this.EnableBusyIndicator(true);
-            // BackupOperation chooses the next stage. Any other value ends the chain here without
+            // A failed copy (Result false), an error or a cancel ends the run here. Otherwise
+            // BackupOperation chooses the next stage; any other value ends the chain here without
             // resetting the button or the stopwatch.
-            switch (BackupOperation){
-                case BackupProcedureTypes.BackupAndInstallDriverAndBootloader:
-                    // use usb to install driver to wim-image and bootloader
-                    this.RunCleanupWimProc();
-                    break;
+            if ((e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false))){
+                status = DriveStatus.CopyFailed;
+            }
+            else{
+                switch (BackupOperation){
+                    case BackupProcedureTypes.BackupAndInstallDriverAndBootloader:
+                        // use usb to install driver to wim-image and bootloader
+                        status = this.RunCleanupWimProc();
+                        break;
 
-                case BackupProcedureTypes.BackupAndBootloader:
-                    // use usb to install bootloader
-                    this.RunInstallBootLoader2UsbDeviceProc();
-                    break;
+                    case BackupProcedureTypes.BackupAndBootloader:
+                        // use usb to install bootloader
+                        status = this.RunInstallBootLoader2UsbDeviceProc();
+                        break;
+                }
+            }
+            // A copy that failed or a next stage that could not start ends the run, as in the
+            // format handler.
+            if (status != DriveStatus.Ready){
+                this.EnableBusyIndicator(false);
+                this.ShowProgressStatus(false);
+                this.TerminateStopwatch();
+                SwitchButton(true, "Start");
+                EnableControlObjects(true);
+                this.RetrieveTextFromResource(status, out strTitle);
+                MessageBox.Show(strTitle, @"OBDANO", MessageBoxButton.OK, MessageBoxImage.Error);
+                DisplayDriveStatus(DriveStatus.Ready);
             }
             Console.WriteLine(String.Format("CopyFile completed = {0}", this.m_stopWatch.ElapsedMilliseconds));
         }
@@ -825,31 +857,36 @@ namespace WindowsImageTool{
         /// CleanupWimBackgroundWorker is done
         /// </summary>
         private void CleanupWimBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e){
+            DriveStatus status = DriveStatus.AddDriverFailed;
+
             // Check validation
             if (!(sender is CleanupWimBackgroundWorker)){
                 return;
             }
 
-            // Result must be a boxed bool set by the cleanup worker; a failed or cancelled worker
-            // makes this cast throw.
-            if ((bool)e.Result == true){
+            // Result is a boxed bool set by the cleanup worker; it is read only when the worker
+            // neither failed nor was cancelled.
+            if ((e.Error == null) && !e.Cancelled && ((bool)e.Result == true)){
                 // Do bussiness logic
                 this.EnableBusyIndicator(true);
-                if (this.PrepareAddDrive2BootWinFilesProc() == DriveStatus.Ready){
+                status = this.PrepareAddDrive2BootWinFilesProc();
+                if (status == DriveStatus.Ready){
                     // Second step: boot.wim
-                    this.RunAddDrive2BootWinFilesProc();
+                    status = this.RunAddDrive2BootWinFilesProc();
                 }
             }
-            else{
+            // A failed cleanup, or a boot.wim step that could not start, ends the run.
+            if (status != DriveStatus.Ready){
                 // object
                 this.EnableBusyIndicator(false);
                 this.ShowProgressStatus(false);
                 // The bar is set to 100 and the caption to Close, so a failed run is not retried
                 // from this window.
-                this.DisplayDriveStatus(DriveStatus.AddDriverFailed, 100);
+                this.DisplayDriveStatus(status, 100);
                 this.TerminateStopwatch();
                 this.SwitchButton(true, "Close");
                 this.EnableControlObjects(true);
+                ShowMessageBox4FailedStatus(status);
             }
             Console.WriteLine(String.Format("Cleanup-Wim completed = {0}", this.m_stopWatch.ElapsedMilliseconds));
         }
@@ -903,8 +940,7 @@ namespace WindowsImageTool{
                     status = PrepareAddDrive2InstallWinFilesProc();
                     if (status != DriveStatus.Ready){
                         // An early return still passes through finally, so a failed install.wim
-                        // step takes the failure path. That path shows the worker's FailedStatus,
-                        // not the status from the install.wim step.
+                        // step takes the failure path, which shows the install.wim step's status.
                         return;
                     }
 
@@ -918,7 +954,9 @@ namespace WindowsImageTool{
                     this.EnableBusyIndicator(true);
                 }
                 else{
-                    status = objectAddDriversBackgroundWorker.FailedStatus;
+                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
+                    // the same.
+                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -930,13 +968,13 @@ namespace WindowsImageTool{
                 if (status != DriveStatus.Ready){
                     this.EnableBusyIndicator(false);
                     this.ShowProgressStatus(false);
-                    this.DisplayDriveStatus(objectAddDriversBackgroundWorker.FailedStatus, 100);
+                    this.DisplayDriveStatus(status, 100);
                     this.TerminateStopwatch();
                     this.SwitchButton(true, "Close");
                     this.EnableControlObjects(true);
                     this.DeleteBootMountDir();
                     this.DeleteInstallMountDir();
-                    ShowMessageBox4FailedStatus(objectAddDriversBackgroundWorker.FailedStatus);
+                    ShowMessageBox4FailedStatus(status);
                 }
                 else{
                     this.DeleteBootMountDir();
@@ -991,7 +1029,9 @@ namespace WindowsImageTool{
                     ucpEfi.Copy(destinationPath);
                 }
                 else{
-                    status = objectAddDriversBackgroundWorker.FailedStatus;
+                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
+                    // the same.
+                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -1003,12 +1043,12 @@ namespace WindowsImageTool{
                 if (status != DriveStatus.Ready){
                     this.EnableBusyIndicator(false);
                     this.ShowProgressStatus(false);
-                    this.DisplayDriveStatus(objectAddDriversBackgroundWorker.FailedStatus, 100);
+                    this.DisplayDriveStatus(status, 100);
                     this.TerminateStopwatch();
                     this.SwitchButton(true, "Close");
                     this.EnableControlObjects(true);
                     this.DeleteInstallMountDir();
-                    ShowMessageBox4FailedStatus(objectAddDriversBackgroundWorker.FailedStatus);
+                    ShowMessageBox4FailedStatus(status);
                 }
                 else{
                     this.EnableBusyIndicator(false);
@@ -1041,10 +1081,12 @@ namespace WindowsImageTool{
                 // Retrieve current status
                 if ((bool)e.Result == true){
                     this.EnableBusyIndicator(true);
-                    this.RunInstallBootLoader2UsbDeviceProc();
+                    status = this.RunInstallBootLoader2UsbDeviceProc();
                 }
                 else{
-                    status = objectAddDriversBackgroundWorker.FailedStatus;
+                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
+                    // the same.
+                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -1054,11 +1096,11 @@ namespace WindowsImageTool{
                 if (status != DriveStatus.Ready){
                     this.EnableBusyIndicator(false);
                     this.ShowProgressStatus(false);
-                    this.DisplayDriveStatus(objectAddDriversBackgroundWorker.FailedStatus, 100);
+                    this.DisplayDriveStatus(status, 100);
                     this.TerminateStopwatch();
                     this.SwitchButton(true, "Close");
                     this.EnableControlObjects(true);
-                    ShowMessageBox4FailedStatus(objectAddDriversBackgroundWorker.FailedStatus);
+                    ShowMessageBox4FailedStatus(status);
                 }
             }
             Console.WriteLine(String.Format("AddDriver completed = {0} for Install.wim", this.m_stopWatch.ElapsedMilliseconds));
@@ -1124,10 +1166,14 @@ namespace WindowsImageTool{
                 return;
             }
 
+            // A failed bootloader job (Result false), an error or a cancel is shown as a bootloader
+            // error instead of Complete.
+            bool bFailed = (e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false));
+
             // objects
             this.EnableBusyIndicator(false);
             this.ShowProgressStatus(false);
-            this.DisplayDriveStatus(DriveStatus.Complete, 100);
+            this.DisplayDriveStatus(bFailed ? DriveStatus.BootloaderError : DriveStatus.Complete, 100);
             this.TerminateStopwatch();
             this.SwitchButton(true, "Close");
             this.EnableControlObjects(true);
@@ -1430,7 +1476,8 @@ namespace WindowsImageTool{
 
         private void ShowMessageBox4FailedStatus(DriveStatus currentStatu){
             string strMessage = string.Empty;
-            // Only the three add failures have text. Any other status shows an empty message box.
+            // The three add failures have their own text; any other status takes its text from
+            // RetrieveTextFromResource.
             switch (currentStatu){
                 case DriveStatus.AddDriverFailed:
                     strMessage = Properties.Resources.StatusAddDriverError;
@@ -1440,6 +1487,9 @@ namespace WindowsImageTool{
                     break;
                 case DriveStatus.AddDriveAndPackageFailed:
                     strMessage = Properties.Resources.StatusAddDriverAndPackageError;
+                    break;
+                default:
+                    this.RetrieveTextFromResource(currentStatu, out strMessage);
                     break;
             }
             MessageBox.Show(strMessage);
@@ -1631,10 +1681,12 @@ namespace WindowsImageTool{
 
             this.m_stopWatchDispatcherTimer.Start();
 
-            // The Stopwatch is created only on the first run, and BeginStopWatch does not start it
-            // again after TerminateStopwatch.
+            // The Stopwatch is created on the first run and restarted from zero on each later run.
             if (this.m_stopWatch == null){
                 this.m_stopWatch = Stopwatch.StartNew();
+            }
+            else{
+                this.m_stopWatch.Restart();
             }
         }
 
