@@ -275,7 +275,9 @@ namespace WindowsImageTool.Works
 
             this.ImageIndex = 0;
             Status = DriveStatus.NoDevices;
-            FailedStatus = DriveStatus.Ready;
+            // A run counts as failed until its editions are reached, so a run rejected early does
+            // not report Ready.
+            FailedStatus = DriveStatus.AddDriverFailed;
 
             // The result defaults to false, so every early return reports failure without
             // cancellation.
@@ -380,6 +382,7 @@ namespace WindowsImageTool.Works
             ////////////////
             // Image Index
             {
+                FailedStatus = DriveStatus.Ready;
                 try
                 {
                     foreach (GbtDismImageInfo info in imageInfos)
@@ -491,7 +494,7 @@ namespace WindowsImageTool.Works
                         }
                     }
 
-                    // FailedStatus is set back to Ready when each run starts. The result is true
+                    // FailedStatus is set back to Ready before the editions. The result is true
                     // only if no edition in this run reported a failure.
                     if (FailedStatus == DriveStatus.Ready)
                     {
@@ -506,6 +509,7 @@ namespace WindowsImageTool.Works
                 {
                     // On an exception the mount is cleaned up and the result stays false, whatever
                     // the earlier editions achieved.
+                    FailedStatus = DriveStatus.AddDriverFailed;
                     image.Cleanup();
                 }
             }
@@ -535,7 +539,9 @@ namespace WindowsImageTool.Works
 
             this.ImageIndex = 0;
             Status = DriveStatus.NoDevices;
-            FailedStatus = DriveStatus.Ready;
+            // A run counts as failed until its editions are reached, so a run rejected early does
+            // not report Ready.
+            FailedStatus = DriveStatus.AddDriverFailed;
 
             // The result defaults to false, so every early return reports failure without
             // cancellation.
@@ -642,6 +648,7 @@ namespace WindowsImageTool.Works
             ////////////////
             // Image Index
             {
+                FailedStatus = DriveStatus.Ready;
                 try
                 {
                     foreach (GbtDismImageInfo info in imageInfos)
@@ -785,7 +792,7 @@ namespace WindowsImageTool.Works
                         }
                     }
 
-                    // FailedStatus is set back to Ready when each run starts. The result is true
+                    // FailedStatus is set back to Ready before the editions. The result is true
                     // only if no driver or package step failed.
                     if (FailedStatus == DriveStatus.Ready)
                     {
@@ -800,6 +807,7 @@ namespace WindowsImageTool.Works
                 {
                     // On an exception the mount is cleaned up and the result stays false, whatever
                     // the earlier editions achieved.
+                    FailedStatus = DriveStatus.AddDriverFailed;
                     image.Cleanup();
                 }
             }
