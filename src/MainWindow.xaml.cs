@@ -751,7 +751,7 @@ namespace WindowsImageTool{
 
             // (b.2) prepare some content for background work. A failed format (Result false), an
             // error or a cancel ends the run before anything is copied.
-            if ((e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false))){
+            if (IsFailedWork(e)){
                 status = DriveStatus.DriveNotReady;
             }
             else{
@@ -806,7 +806,7 @@ namespace WindowsImageTool{
             // A failed copy (Result false), an error or a cancel ends the run here. Otherwise
             // BackupOperation chooses the next stage; any other value ends the chain here without
             // resetting the button or the stopwatch.
-            if ((e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false))){
+            if (IsFailedWork(e)){
                 status = DriveStatus.CopyFailed;
             }
             else{
@@ -954,9 +954,7 @@ namespace WindowsImageTool{
                     this.EnableBusyIndicator(true);
                 }
                 else{
-                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
-                    // the same.
-                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
+                    status = objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -1029,9 +1027,7 @@ namespace WindowsImageTool{
                     ucpEfi.Copy(destinationPath);
                 }
                 else{
-                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
-                    // the same.
-                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
+                    status = objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -1084,9 +1080,7 @@ namespace WindowsImageTool{
                     status = this.RunInstallBootLoader2UsbDeviceProc();
                 }
                 else{
-                    // A run rejected before any edition leaves FailedStatus at Ready; it failed all
-                    // the same.
-                    status = (objectAddDriversBackgroundWorker.FailedStatus == DriveStatus.Ready) ? DriveStatus.AddDriverFailed : objectAddDriversBackgroundWorker.FailedStatus;
+                    status = objectAddDriversBackgroundWorker.FailedStatus;
                 }
             }
             catch{
@@ -1168,7 +1162,7 @@ namespace WindowsImageTool{
 
             // A failed bootloader job (Result false), an error or a cancel is shown as a bootloader
             // error instead of Complete.
-            bool bFailed = (e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false));
+            bool bFailed = IsFailedWork(e);
 
             // objects
             this.EnableBusyIndicator(false);
@@ -1398,6 +1392,14 @@ namespace WindowsImageTool{
 
             // Display progress bar
             this.windowsImageProgressBar.Value = progressPercentage;
+        }
+
+        /// <summary>
+        /// True when a stage's worker threw, was cancelled or set Result to false. The format, copy
+        /// and bootloader workers leave Result unset when they succeed.
+        /// </summary>
+        private static bool IsFailedWork(System.ComponentModel.RunWorkerCompletedEventArgs e){
+            return (e.Error != null) || e.Cancelled || ((e.Result is bool) && ((bool)e.Result == false));
         }
 
         private void EnableBusyIndicator(bool bEnable){
