@@ -410,7 +410,7 @@ namespace WindowsImageTool{
         private DriveStatus RunCopyFilesProc(string sourceRootPath, string destinationRootPath){
             DriveStatus status = DriveStatus.NoDevices;
             
-            // (a) object
+            // object
             if (this.m_copyFileBackgroundWorker == null){
                 this.m_copyFileBackgroundWorker = new CopyFileBackgroundWorker();
                 this.m_copyFileBackgroundWorker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.CopyFileBackgroundWorker_ProgressChanged);
@@ -422,7 +422,7 @@ namespace WindowsImageTool{
                 return status;
             }
 
-            // (b) do background work
+            // do background work
             this.m_copyFileBackgroundWorker.RunWorkerAsync();
 
             return status;
@@ -435,7 +435,7 @@ namespace WindowsImageTool{
             DriveStatus status = DriveStatus.NoDevices;
 
             try{
-                // (a) object
+                // object
                 if (this.m_cleanupWimBackgroundWorker == null){
                     this.m_cleanupWimBackgroundWorker = new CleanupWimBackgroundWorker();
                     this.m_cleanupWimBackgroundWorker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.CleanupWimBackgroundWorker_ProgressChanged);
@@ -446,16 +446,16 @@ namespace WindowsImageTool{
                 // then goes on to boot.wim. When no cleanup is needed, boot.wim is prepared and
                 // started right away.
                 if (!this.m_cleanupWimBackgroundWorker.IsCleanup()){
-                    // (b) do background work
+                    // do background work
                     this.m_cleanupWimBackgroundWorker.RunWorkerAsync();
                     status = DriveStatus.Ready;
                 }
                 // no cleanup
                 else{
-                    // (c.1) prepare some content for background work
+                    // prepare some content for background work
                     status = this.PrepareAddDrive2BootWinFilesProc();
                     if (status == DriveStatus.Ready){
-                        // (c.2) do background work
+                        // do background work
                         status = RunAddDrive2BootWinFilesProc();
                     }
                 }
@@ -477,7 +477,7 @@ namespace WindowsImageTool{
             AddDriverConfig addDriverConfig;
             bool bUsbDriver=false, bNvmeDriver=false, bPackage=false;
 
-            // (a) check validation
+            // check validation
             bUsbDriver = bNvmeDriver = false;
             // The worker is created only by PrepareAddDrive2BootWinFilesProc. If this method is
             // called without that step first, it returns NoDevices and runs nothing.
@@ -486,7 +486,7 @@ namespace WindowsImageTool{
             }
 
             try{
-                // (a) object
+                // object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
                 // The config is built again here rather than reused from the prepare step, so it
                 // reflects the checkboxes as they are now.
@@ -496,7 +496,7 @@ namespace WindowsImageTool{
                     return status;
                 }
                 
-                // (b) do background work
+                // do background work
                 this.m_bootAddDriversBackgroundWorker.RunWorkerAsync(addDriverConfig);
 
                 status = DriveStatus.Ready;
@@ -519,7 +519,7 @@ namespace WindowsImageTool{
 
             bUsbDriver = bNvmeDriver = false;
             try{
-                // (a) object
+                // object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
                 this.RetrieveDriveConfig(@"boot.wim", GigabyteRootMountDirectory.Instance.MountPath4BootWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig != null){
@@ -563,7 +563,7 @@ namespace WindowsImageTool{
             AddDriverConfig addDriverConfig;
             bool bUsbDriver=false, bNvmeDriver=false, bPackage=false;
 
-            // (a) check validation
+            // check validation
             bUsbDriver = bNvmeDriver = false;
             // The worker is created only by PrepareAddDrive2InstallWinFilesProc, which must run
             // first.
@@ -572,7 +572,7 @@ namespace WindowsImageTool{
             }
 
             try{
-                // (a) object
+                // object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
                 this.RetrieveDriveConfig(@"install.wim", GigabyteRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig == null){
@@ -580,7 +580,7 @@ namespace WindowsImageTool{
                     return status;
                 }
                 
-                // (b) do background work
+                // do background work
                 this.m_installAddDriversBackgroundWorker.RunWorkerAsync(addDriverConfig);
 
                 status = DriveStatus.Ready;
@@ -604,7 +604,7 @@ namespace WindowsImageTool{
 
             bUsbDriver = bNvmeDriver = false;
             try{
-                // (a) object
+                // object
                 this.RetrieveAddOptions(out bUsbDriver, out bNvmeDriver, out bPackage);
                 this.RetrieveDriveConfig(@"install.wim", GigabyteRootMountDirectory.Instance.MountPath4InstallWim/*mount folder*/, bUsbDriver, bNvmeDriver, bPackage, out addDriverConfig);
                 if (addDriverConfig != null){
@@ -647,14 +647,14 @@ namespace WindowsImageTool{
 
             status = DriveStatus.NoDevices;
 
-            // (a) initialize member variables
+            // initialize member variables
             if (this.m_installBootloaderBackgroundWorker == null){
                 this.m_installBootloaderBackgroundWorker = new InstallBootloaderBackgroundWorker();
                 this.m_installBootloaderBackgroundWorker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.InstallBootloaderBackgroundWorker_ProgressChanged);
                 this.m_installBootloaderBackgroundWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.InstallBootloaderBackgroundWorker_RunWorkerCompleted);
             }
 
-            // (b) retrieve src and dest
+            // retrieve src and dest
             this.RetrievePath(out strSourcePath, out strDestinationPath);
             // Only the destination is needed. The bootloader is written to the USB drive, and the
             // source may be empty.
@@ -663,7 +663,7 @@ namespace WindowsImageTool{
                 return status;
             }
 
-            // (c) do background work
+            // do background work
             this.m_installBootloaderBackgroundWorker.RunWorkerAsync();
 
             return status;
@@ -724,12 +724,12 @@ namespace WindowsImageTool{
         private void FormatDiskBackgroundWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e){
             DriveStatus status = DriveStatus.NoDrive;
 
-            // (a) check validation
+            // check validation
             if (!(sender is FormatDiskBackgroundWorker)){
                 return;
             }
 
-            // (b) retrieve current status
+            // retrieve current status
             status = (DriveStatus)e.UserState;
             this.DisplayDriveStatus(status);
         }
@@ -740,16 +740,16 @@ namespace WindowsImageTool{
             DriveStatus status = DriveStatus.NoDevices;
             string strTitle = string.Empty;
 
-            // (a) check validation
+            // check validation
             objectFormatDiskBackgroundWorker = sender as FormatDiskBackgroundWorker;
             if (objectFormatDiskBackgroundWorker == null){
                 return;
             }
 
-            // (b.1) object
+            // object
             this.EnableBusyIndicator(false);
 
-            // (b.2) prepare some content for background work. A failed format (Result false), an
+            // prepare some content for background work. A failed format (Result false), an
             // error or a cancel ends the run before anything is copied.
             if (IsFailedWork(e)){
                 status = DriveStatus.DriveNotReady;
@@ -778,12 +778,12 @@ namespace WindowsImageTool{
         private void CopyFileBackgroundWorker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e){
             DriveStatus status = DriveStatus.Copying;
 
-            // (a) check validation
+            // check validation
             if (!(sender is CopyFileBackgroundWorker)){
                 return;
             }
 
-            // (b) retrieve current status
+            // retrieve current status
             status = (DriveStatus)e.UserState;
             this.DisplayDriveStatus(status, e.ProgressPercentage);
         }
@@ -871,7 +871,7 @@ namespace WindowsImageTool{
                 this.EnableBusyIndicator(true);
                 status = this.PrepareAddDrive2BootWinFilesProc();
                 if (status == DriveStatus.Ready){
-                    // Second step: boot.wim
+                    // boot.wim
                     status = this.RunAddDrive2BootWinFilesProc();
                 }
             }
@@ -944,13 +944,13 @@ namespace WindowsImageTool{
                         return;
                     }
 
-                    // Second step: install.wim
+                    // install.wim
                     status = this.RunAddDrive2InstallWinFilesProc();
                     if (status != DriveStatus.Ready){
                         return;
                     }
 
-                    // Second step: change formatting display while other works are grinding
+                    // Change formatting display while other works are grinding
                     this.EnableBusyIndicator(true);
                 }
                 else{
@@ -1021,7 +1021,7 @@ namespace WindowsImageTool{
             try{
                 // Retrieve current status
                 if ((bool)e.Result == true){
-                    // Step 3: copy the EFI boot files to the destination
+                    // Copy the EFI boot files to the destination
                     this.RetrieveDestinationPath(out destinationPath);
                     EfiBoot ucpEfi = new EfiBoot();
                     ucpEfi.Copy(destinationPath);
