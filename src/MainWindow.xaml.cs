@@ -736,7 +736,6 @@ namespace WindowsImageTool{
 
         private void FormatDiskBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e){
             FormatDiskBackgroundWorker objectFormatDiskBackgroundWorker = null;
-            CopyFileBackgroundWorker objectCopyFileBackgroundWorker = null;
             DriveStatus status = DriveStatus.NoDevices;
             string strTitle = string.Empty;
 
@@ -1177,9 +1176,6 @@ namespace WindowsImageTool{
 
         #region Private methods
         private void EnableButtons(){
-            string strDestination = string.Empty;
-            string strDrive;
-
             // Start needs an item selected in both lists. The source list always has its "None"
             // entry, so in practice this waits on the destination.
             if ((sourcePathComboBox.SelectedIndex < 0) || (destinationPathComboBox.SelectedIndex < 0)){
@@ -1187,7 +1183,6 @@ namespace WindowsImageTool{
                 return;
             }
 
-            strDrive = string.Empty;
             // The USB placeholder has an empty key, so selecting it must not enable Start. The
             // test compares its display text with the built-in constant.
             if (string.Compare(((KeyValuePair<string, string>)destinationPathComboBox.SelectedItem).Value, STR_NO_COMPATIBLE_USB_DEVICES, true, CultureInfo.InvariantCulture) == 0){
@@ -1236,9 +1231,7 @@ namespace WindowsImageTool{
         /// </summary>
         /// <param name="currentStatus">drive status</param>
         private void DisplayDriveStatus(DriveStatus currentStatus){
-            string driveLabel = string.Empty;
             string statusMessage = string.Empty;
-            string destinationMessage = string.Empty;
             string sourcePath;
             string destinationPath;
 
@@ -1334,7 +1327,6 @@ namespace WindowsImageTool{
         private void DisplayDriveStatus(DriveStatus currentStatus, string subDisplayText){
             string driveLabel = string.Empty;
             string statusMessage = string.Empty;
-            string destinationMessage = string.Empty;
 
             this.WorkStatus = currentStatus;
             switch (currentStatus){
@@ -1575,7 +1567,6 @@ namespace WindowsImageTool{
             List<DriveInfo> listDriveInfo = new List<DriveInfo>();
             List<KeyValuePair<string, string>> listPairs = new List<KeyValuePair<string, string>>();
             string strLabel;
-            string strMessage = string.Empty;
 
             // Create a list containing all CD drives
             this.RetrieveSourcePath(DriveType.CDRom, ref listDriveInfo);
@@ -1984,21 +1975,11 @@ namespace WindowsImageTool{
         }
 
         private void RetrieveDriveConfigFromXmlFile(ref List<WindowsDriverPath> pWindowsDriverPaths){
-            string temp4SrcMountPath;
-            string temp4DestMountPath;
-
-            temp4SrcMountPath = temp4DestMountPath = string.Empty;
-
             WindowsDriverPathFile objectWindowsDriverPathFile = new WindowsDriverPathFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"chipset.xml"));
             objectWindowsDriverPathFile.Read(ref pWindowsDriverPaths);
         }
 
         private void RetrieveHotfixConfigFromXmlFile(ref List<WindowsHotfixPath> pWindowsHotfixPath){
-            string temp4SrcMountPath;
-            string temp4DestMountPath;
-
-            temp4SrcMountPath = temp4DestMountPath = string.Empty;
-
             WindowsHotfixPathFile objectWindowsHotfixPathFile = new WindowsHotfixPathFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"hotfix.xml"));
             objectWindowsHotfixPathFile.Read(ref pWindowsHotfixPath);
         }

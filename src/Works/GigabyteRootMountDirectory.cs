@@ -56,7 +56,6 @@ namespace WindowsImageTool.Works
 		/// </summary>
 		public string Get()
 		{
-			string sMountPath = string.Empty;
 			string sRootPath = string.Empty;
 			string sProjectPath = string.Empty;
 
