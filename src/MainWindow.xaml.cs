@@ -1022,8 +1022,8 @@ namespace WindowsImageTool{
                 if ((bool)e.Result == true){
                     // Copy the EFI boot files to the destination
                     this.RetrieveDestinationPath(out destinationPath);
-                    EfiBoot ucpEfi = new EfiBoot();
-                    ucpEfi.Copy(destinationPath);
+                    EfiBoot objectEfiBoot = new EfiBoot();
+                    objectEfiBoot.Copy(destinationPath);
                 }
                 else{
                     status = objectAddDriversBackgroundWorker.FailedStatus;
@@ -1113,24 +1113,24 @@ namespace WindowsImageTool{
         /// delete boot mount dir
         /// </summary>
         private bool DeleteBootMountDir(){
-            string strMemberName = string.Empty;
+            string strMountPath = string.Empty;
             GigabyteRootMountDirectory objectInstance = GigabyteRootMountDirectory.Instance;
 
-            strMemberName = objectInstance.MountPath4BootWim;
+            strMountPath = objectInstance.MountPath4BootWim;
             // The mount path comes from the shared GigabyteRootMountDirectory instance, the same
             // one RetrieveDriveConfig used as MountDir.
-            return objectInstance.Delete(strMemberName);
+            return objectInstance.Delete(strMountPath);
         }
 
         /// <summary>
         /// delete install mount dir
         /// </summary>
         private bool DeleteInstallMountDir(){
-            string strMemberName = string.Empty;
+            string strMountPath = string.Empty;
             GigabyteRootMountDirectory objectInstance = GigabyteRootMountDirectory.Instance;
 
-            strMemberName = objectInstance.MountPath4InstallWim;
-            return objectInstance.Delete(strMemberName);
+            strMountPath = objectInstance.MountPath4InstallWim;
+            return objectInstance.Delete(strMountPath);
         }
 
         /// <summary>
@@ -1460,19 +1460,19 @@ namespace WindowsImageTool{
         }
 
         private void ShowAppInformation(){
-            Utilities.AppInformation appRegistry = null;
+            Utilities.AppInformation appInformation = null;
 
-            appRegistry = new Utilities.AppInformation();
-            new Utilities.AppInformationFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"AppInformation.xml")).Read(ref appRegistry);
-            this.appVersionTextBlock.Text = appRegistry.Version;
-            this.Title = appRegistry.Header;
+            appInformation = new Utilities.AppInformation();
+            new Utilities.AppInformationFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"AppInformation.xml")).Read(ref appInformation);
+            this.appVersionTextBlock.Text = appInformation.Version;
+            this.Title = appInformation.Header;
         }
 
-        private void ShowMessageBox4FailedStatus(DriveStatus currentStatu){
+        private void ShowMessageBox4FailedStatus(DriveStatus currentStatus){
             string strMessage = string.Empty;
             // The three add failures have their own text; any other status takes its text from
             // RetrieveTextFromResource.
-            switch (currentStatu){
+            switch (currentStatus){
                 case DriveStatus.AddDriverFailed:
                     strMessage = Properties.Resources.StatusAddDriverError;
                     break;
@@ -1483,7 +1483,7 @@ namespace WindowsImageTool{
                     strMessage = Properties.Resources.StatusAddDriverAndPackageError;
                     break;
                 default:
-                    this.RetrieveTextFromResource(currentStatu, out strMessage);
+                    this.RetrieveTextFromResource(currentStatus, out strMessage);
                     break;
             }
             MessageBox.Show(strMessage);
