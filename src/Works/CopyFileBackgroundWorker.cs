@@ -173,12 +173,12 @@ namespace WindowsImageTool.Works
         {
             BackgroundWorker currentBW = null;
             //
-            string[] sourceDirFiles;
+            string[] sourceDirs;
             string fileName;
             string destFullFile;
             //
             ParallelOptions parallelOptions;
-            CancellationTokenSource cancellationTokenSourceEx;
+            CancellationTokenSource cancellationTokenSource;
             //
             bool breakTag = false;
             //
@@ -206,7 +206,7 @@ namespace WindowsImageTool.Works
                 // New feature daemon.
                 StartReportStatusBackgroundWorker();
                 //
-                sourceDirFiles = Directory.GetDirectories(SourceDrive.Name);
+                sourceDirs = Directory.GetDirectories(SourceDrive.Name);
                 //
                 if (currentBW.CancellationPending == true)
                 {
@@ -215,28 +215,28 @@ namespace WindowsImageTool.Works
                 }
                 //
                 // The cancel parameter.
-                cancellationTokenSourceEx = new CancellationTokenSource();
+                cancellationTokenSource = new CancellationTokenSource();
                 //
                 // Use Parallel for increase performance
                 parallelOptions = new ParallelOptions();
-                parallelOptions.CancellationToken = cancellationTokenSourceEx.Token;
+                parallelOptions.CancellationToken = cancellationTokenSource.Token;
                 // One folder per processor at most; each FileSystem.CopyDirectory call works on
                 // its own subtree.
                 parallelOptions.MaxDegreeOfParallelism = System.Environment.ProcessorCount;
-                Parallel.ForEach(sourceDirFiles, parallelOptions,
-                                (ssDir) =>
+                Parallel.ForEach(sourceDirs, parallelOptions,
+                                (sourceDir) =>
                                 {
                                     // A cancel of the worker cancels the token, so no further
                                     // folder is started.
                                     if (currentBW.CancellationPending)
                                     {
-                                        cancellationTokenSourceEx.Cancel();
+                                        cancellationTokenSource.Cancel();
                                     }
                                     try
                                     {
-                                        string destNewDir = Norrano.Dism.Utilities.StringAid.CombinePaths(ssDir, DestinationDrive.Name);
+                                        string destNewDir = Norrano.Dism.Utilities.StringAid.CombinePaths(sourceDir, DestinationDrive.Name);
                                         //
-                                        FileSystem.CopyDirectory(ssDir, destNewDir,
+                                        FileSystem.CopyDirectory(sourceDir, destNewDir,
                                                                  Microsoft.VisualBasic.FileIO.UIOption.AllDialogs);
                                         //
                                         parallelOptions.CancellationToken.ThrowIfCancellationRequested();
@@ -398,13 +398,13 @@ namespace WindowsImageTool.Works
         {
             pFileCount = 0;
             int secondaryFileCount = 0;
-            DirectoryInfo dirA = new DirectoryInfo(rootPath);
+            DirectoryInfo rootDir = new DirectoryInfo(rootPath);
             //
-            foreach (DirectoryInfo subDirA in dirA.GetDirectories())
+            foreach (DirectoryInfo subDir in rootDir.GetDirectories())
             {
                 try
                 {
-                    secondaryFileCount += subDirA.GetFiles("*.*", System.IO.SearchOption.AllDirectories).Count();
+                    secondaryFileCount += subDir.GetFiles("*.*", System.IO.SearchOption.AllDirectories).Count();
                 }
                 catch
                 { }
