@@ -47,14 +47,14 @@ namespace WindowsImageTool.Works
             try
             {
                 //
-                XElement wdpRoot = XElement.Load(FilePath);
-                IEnumerable<XElement> wdpCollection = wdpRoot.Elements();
+                XElement whpRoot = XElement.Load(FilePath);
+                IEnumerable<XElement> whpCollection = whpRoot.Elements();
                 //
-                foreach (XElement wdp in wdpCollection)
+                foreach (XElement whp in whpCollection)
                 {
                     // 
-                    WindowsHotfixPath wdpTemp = DeSerializer(wdp);
-                    pWindowsHotfixPaths.Add(wdpTemp);
+                    WindowsHotfixPath whpTemp = DeSerializer(whp);
+                    pWindowsHotfixPaths.Add(whpTemp);
                     //
                 }
                 //
@@ -93,23 +93,23 @@ namespace WindowsImageTool.Works
                     File.Delete(FilePath);
                 }
                 //
-                XElement wdpRoot = new XElement("WindowsHotfixPaths");
+                XElement whpRoot = new XElement("WindowsHotfixPaths");
                 //
-                foreach (WindowsHotfixPath wdp in windowsHotfixPaths)
+                foreach (WindowsHotfixPath whp in windowsHotfixPaths)
                 {
                     //
-                    XElement wdpTemp =
+                    XElement whpTemp =
                         new XElement("WindowsHotfixPath",
-                                        new XElement("Manufacture", wdp.Manufacture),
-                                        new XElement("PathX86", wdp.PathX86),
-                                        new XElement("PathX64", wdp.PathX64)
+                                        new XElement("Manufacture", whp.Manufacture),
+                                        new XElement("PathX86", whp.PathX86),
+                                        new XElement("PathX64", whp.PathX64)
                                     );
                     //
-                    wdpRoot.Add(wdpTemp);
+                    whpRoot.Add(whpTemp);
                     //
                 }
                 //
-                wdpRoot.Save(FilePath);
+                whpRoot.Save(FilePath);
                 //
                 if ((File.GetAttributes(FilePath) & FileAttributes.Hidden) != FileAttributes.Hidden)
                 {
