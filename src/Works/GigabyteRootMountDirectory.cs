@@ -23,8 +23,8 @@ namespace WindowsImageTool.Works
 			DateTime currentDateTime = DateTime.Now;
 
 			// Both names share one timestamp, e.g. BW-20240101120000 and IW-20240101120000.
-			this.MountPath4BootWim = this.GetRandom(@"BW", currentDateTime);
-			this.MountPath4InstallWim = this.GetRandom(@"IW", currentDateTime);
+			this.MountPath4BootWim = this.GetTimestamped(@"BW", currentDateTime);
+			this.MountPath4InstallWim = this.GetTimestamped(@"IW", currentDateTime);
 		}
 		#endregion
 
@@ -82,7 +82,7 @@ namespace WindowsImageTool.Works
 			return Path.Combine(sRootPath, subdirectoryName);
 		}
 
-		public string GetRandom(string prefixText, DateTime currentDateTime)
+		public string GetTimestamped(string prefixText, DateTime currentDateTime)
 		{
 			CultureInfo culture = new CultureInfo("en-US");
 			string sTargetDirectory = string.Format(@"{0}-{1}", prefixText, currentDateTime.ToString("yyyyMMddHHmmss", culture));
