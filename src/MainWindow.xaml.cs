@@ -737,7 +737,6 @@ namespace WindowsImageTool{
         private void FormatDiskBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e){
             FormatDiskBackgroundWorker objectFormatDiskBackgroundWorker = null;
             DriveStatus status = DriveStatus.NoDevices;
-            string strTitle = string.Empty;
 
             // check validation
             objectFormatDiskBackgroundWorker = sender as FormatDiskBackgroundWorker;
@@ -757,14 +756,7 @@ namespace WindowsImageTool{
                 status = this.RunCopyFilesProc(objectFormatDiskBackgroundWorker.SourceDrive.Name, objectFormatDiskBackgroundWorker.DestinationDrive.Name);
             }
             if (status != DriveStatus.Ready){
-                this.ShowProgressStatus(false);
-                this.TerminateStopwatch();
-                SwitchButton(true, "Start");
-                EnableControlObjects(true);
-                // Retrieve title from resource by status
-                this.RetrieveTextFromResource(status, out strTitle);
-                MessageBox.Show(strTitle, @"OBDANO", MessageBoxButton.OK, MessageBoxImage.Error);
-                DisplayDriveStatus(DriveStatus.Ready);
+                this.EndRunWithError(status);
             }
             // This only writes elapsed time to the console for diagnostics. m_stopWatch is set
             // because BeginStopWatch ran when this chain started.
@@ -792,7 +784,6 @@ namespace WindowsImageTool{
         /// </summary>
         private void CopyFileBackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e){
             DriveStatus status = DriveStatus.Ready;
-            string strTitle = string.Empty;
 
             // Check validation
             if (!(sender is CopyFileBackgroundWorker)){
@@ -824,14 +815,7 @@ namespace WindowsImageTool{
             // A copy that failed or a next stage that could not start ends the run, as in the
             // format handler.
             if (status != DriveStatus.Ready){
-                this.EnableBusyIndicator(false);
-                this.ShowProgressStatus(false);
-                this.TerminateStopwatch();
-                SwitchButton(true, "Start");
-                EnableControlObjects(true);
-                this.RetrieveTextFromResource(status, out strTitle);
-                MessageBox.Show(strTitle, @"OBDANO", MessageBoxButton.OK, MessageBoxImage.Error);
-                DisplayDriveStatus(DriveStatus.Ready);
+                this.EndRunWithError(status);
             }
             Console.WriteLine(String.Format("CopyFile completed = {0}", this.m_stopWatch.ElapsedMilliseconds));
         }
@@ -1466,6 +1450,24 @@ namespace WindowsImageTool{
             new Utilities.AppInformationFile(Path.Combine(WorkingDirectory.GetCurrentDirectory(true), @"AppInformation.xml")).Read(ref appInformation);
             this.appVersionTextBlock.Text = appInformation.Version;
             this.Title = appInformation.Header;
+        }
+
+        /// <summary>
+        /// Ends a run whose format or copy stage failed, or whose next stage could not start: busy
+        /// bar off, progress hidden, stopwatch stopped, Start again and the status's error text.
+        /// </summary>
+        private void EndRunWithError(DriveStatus status){
+            string strTitle = string.Empty;
+
+            this.EnableBusyIndicator(false);
+            this.ShowProgressStatus(false);
+            this.TerminateStopwatch();
+            SwitchButton(true, "Start");
+            EnableControlObjects(true);
+            // Retrieve title from resource by status
+            this.RetrieveTextFromResource(status, out strTitle);
+            MessageBox.Show(strTitle, @"OBDANO", MessageBoxButton.OK, MessageBoxImage.Error);
+            DisplayDriveStatus(DriveStatus.Ready);
         }
 
         private void ShowMessageBox4FailedStatus(DriveStatus currentStatus){
